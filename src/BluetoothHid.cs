@@ -52,7 +52,9 @@ sealed class BluetoothHid : IDisposable
             GattServiceProviderResult batteryResult = await GattServiceProvider.CreateAsync(Uuid(0x180F));
             if (batteryResult.Error != BluetoothError.Success) throw new InvalidOperationException("Bluetooth 배터리 서비스를 만들 수 없습니다. (" + batteryResult.Error + ")");
             hid.battery = batteryResult.ServiceProvider;
-            float status = SystemInformation.PowerStatus.BatteryLifePercent;
+            float status;
+            try { status = SystemInformation.PowerStatus.BatteryLifePercent; }
+            catch (NotImplementedException) { status = -1; } // Mono has no power status: the level is unknown.
             float percent = status < 0 || status > 1 ? 100 : status * 100;
             byte level = (byte)Math.Round(percent);
             await Add(hid.battery, 0x2A19, GattCharacteristicProperties.Read, new[] { level });
