@@ -41,7 +41,7 @@ internal sealed class AppSettings {
                     return new AppSettings(
                         ReadInteger(key, "Edge", 0, 2, 0),
                         ReadInteger(key, "IPadWidth", MinimumWidth, MaximumWidth, DefaultWidth),
-                        System.Windows.Forms.Keys.I | System.Windows.Forms.Keys.Control | System.Windows.Forms.Keys.Alt);
+                        SwitchHotkey.Default);
                 }
             }
         } catch (Exception error) {
@@ -49,7 +49,7 @@ internal sealed class AppSettings {
                 throw;
             }
         }
-        return new AppSettings(0, DefaultWidth, System.Windows.Forms.Keys.I | System.Windows.Forms.Keys.Control | System.Windows.Forms.Keys.Alt);
+        return new AppSettings(0, DefaultWidth, SwitchHotkey.Default);
     }
 
     public bool Save() {

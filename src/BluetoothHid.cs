@@ -44,9 +44,9 @@ sealed class BluetoothHid : IDisposable
             await Add(hid.provider, 0x2A4B, GattCharacteristicProperties.Read, HidReport.Map);
             GattLocalCharacteristic control = await Add(hid.provider, 0x2A4C, GattCharacteristicProperties.WriteWithoutResponse);
             control.WriteRequested += AcceptWrite;
-            hid.keyboard = await hid.AddReport(1, 1, new byte[8]);
-            hid.mouse = await hid.AddReport(2, 1, new byte[6]);
-            GattLocalCharacteristic output = await hid.AddReport(1, 2, new byte[1]);
+            hid.keyboard = await hid.AddReport(HidReport.KeyboardId, 1, new byte[8]);
+            hid.mouse = await hid.AddReport(HidReport.MouseId, 1, new byte[6]);
+            GattLocalCharacteristic output = await hid.AddReport(HidReport.KeyboardId, 2, new byte[1]);
             output.WriteRequested += AcceptWrite;
 
             GattServiceProviderResult batteryResult = await GattServiceProvider.CreateAsync(Uuid(0x180F));

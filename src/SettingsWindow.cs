@@ -34,7 +34,7 @@ sealed class SettingsWindow : Form {
     ipadWidth = new NumericUpDown {
       AccessibleName = "iPad 가로 폭 추정값",
       Location = new Point(179, 88), Size = new Size(225, 24),
-      Minimum = 480, Maximum = 2200, Increment = 50,
+      Minimum = AppSettings.MinimumWidth, Maximum = AppSettings.MaximumWidth, Increment = 50,
       Value = settings.IPadWidth,
       Enabled = settings.Edge != 0
     };
