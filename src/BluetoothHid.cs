@@ -147,25 +147,25 @@ sealed class BluetoothHid : IDisposable
 
     static async void RespondRead(GattReadRequestedEventArgs args, byte[] value)
     {
-        Deferral request = args.GetDeferral();
+        Deferral deferral = args.GetDeferral();
         try
         {
             GattReadRequest read = await args.GetRequestAsync();
             if (read != null) read.RespondWithValue(value.AsBuffer());
         }
         catch { }
-        finally { request.Complete(); }
+        finally { deferral.Complete(); }
     }
 
     static async void AcceptWrite(GattLocalCharacteristic sender, GattWriteRequestedEventArgs args)
     {
-        Deferral request = args.GetDeferral();
+        Deferral deferral = args.GetDeferral();
         try
         {
             GattWriteRequest write = await args.GetRequestAsync();
             if (write != null && write.Option == GattWriteOption.WriteWithResponse) write.Respond();
         }
         catch { }
-        finally { request.Complete(); }
+        finally { deferral.Complete(); }
     }
 }
