@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Security;
+using System.Windows.Forms;
 using Microsoft.Win32;
 
 internal sealed class AppSettings {
@@ -13,7 +14,7 @@ internal sealed class AppSettings {
 
     public readonly int EdgeIndex;
     public readonly int IPadWidth;
-    public readonly System.Windows.Forms.Keys Hotkey;
+    public readonly Keys Hotkey;
 
     public int Edge {
         get {
@@ -24,7 +25,7 @@ internal sealed class AppSettings {
         }
     }
 
-    public AppSettings(int edgeIndex, int width, System.Windows.Forms.Keys hotkey) {
+    public AppSettings(int edgeIndex, int width, Keys hotkey) {
         EdgeIndex = edgeIndex;
         IPadWidth = width;
         Hotkey = hotkey;
@@ -95,10 +96,10 @@ internal sealed class AppSettings {
             || edge > 2
             || width < MinimumWidth
             || width > MaximumWidth
-            || !SwitchHotkey.IsValid((System.Windows.Forms.Keys)hotkey)) {
+            || !SwitchHotkey.IsValid((Keys)hotkey)) {
             return false;
         }
-        settings = new AppSettings(edge, width, (System.Windows.Forms.Keys)hotkey);
+        settings = new AppSettings(edge, width, (Keys)hotkey);
         return true;
     }
 

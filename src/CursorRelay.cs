@@ -4,8 +4,10 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Windows.Devices.Bluetooth.GenericAttributeProfile;
 
 static class Program
 {
@@ -34,35 +36,35 @@ static class Program
 
         bool background = args.Contains("--background");
         bool created;
-        using (var single = new System.Threading.Mutex(false, @"Local\MultControl.InputSharing", out created))
+        using (var single = new Mutex(false, @"Local\MultControl.InputSharing", out created))
         {
             if (!created)
             {
                 if (!background)
                 {
-                    if (System.Threading.EventWaitHandle.TryOpenExisting(ShowSettingsEvent, out var show)) using (show) show.Set();
-                    else System.Windows.Forms.MessageBox.Show("기존 Mult Control이 실행 중입니다. 시계 옆 알림 영역에서 종료한 뒤 다시 실행하세요.", AppName);
+                    if (EventWaitHandle.TryOpenExisting(ShowSettingsEvent, out var show)) using (show) show.Set();
+                    else MessageBox.Show("기존 Mult Control이 실행 중입니다. 시계 옆 알림 영역에서 종료한 뒤 다시 실행하세요.", AppName);
                 }
                 return 0;
             }
             InputCapture.Native.SetProcessDPIAware();
-            System.Windows.Forms.Application.EnableVisualStyles();
-            System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-            using (var showSettings = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset, ShowSettingsEvent))
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            using (var showSettings = new EventWaitHandle(false, EventResetMode.AutoReset, ShowSettingsEvent))
             using (var window = new ControlWindow())
             {
-                System.Threading.RegisteredWaitHandle registration = null;
+                RegisteredWaitHandle registration = null;
                 EventHandler initialize = null;
                 initialize = delegate
                 {
                     // Start only once the message loop is running.
                     Application.Idle -= initialize;
                     window.StartApp(background);
-                    registration = System.Threading.ThreadPool.RegisterWaitForSingleObject(showSettings, delegate
+                    registration = ThreadPool.RegisterWaitForSingleObject(showSettings, delegate
                     {
                         try { window.BeginInvoke((Action)window.ShowMainWindow); }
                         catch (InvalidOperationException) { }
-                    }, null, System.Threading.Timeout.Infinite, false);
+                    }, null, Timeout.Infinite, false);
                 };
                 window.FormClosed += delegate { Application.ExitThread(); };
                 Application.Idle += initialize;
@@ -117,8 +119,8 @@ static class Program
 
     static bool IsAdvertising(BluetoothHid hid)
     {
-        return hid.Status == global::Windows.Devices.Bluetooth.GenericAttributeProfile.GattServiceProviderAdvertisementStatus.Started
-            || hid.Status == global::Windows.Devices.Bluetooth.GenericAttributeProfile.GattServiceProviderAdvertisementStatus.StartedWithoutAllAdvertisementData;
+        return hid.Status == GattServiceProviderAdvertisementStatus.Started
+            || hid.Status == GattServiceProviderAdvertisementStatus.StartedWithoutAllAdvertisementData;
     }
 }
 
