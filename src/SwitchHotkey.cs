@@ -40,8 +40,7 @@ static class SwitchHotkey {
   }
 
   public static string Format(Keys hotkey) {
-    string result = FormatModifiers(hotkey);
-    return result + " + " + FormatKey(hotkey & Keys.KeyCode);
+    return FormatModifiers(hotkey) + " + " + FormatKey(hotkey & Keys.KeyCode);
   }
 
   public static string FormatModifiers(Keys modifiers) {
